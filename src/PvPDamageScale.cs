@@ -87,7 +87,7 @@ namespace PvPDamageScale
             if (_harmony != null)
             {
                 // Only patches under this plugin's Harmony id are removed.
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(PluginGuid);
             }
         }
 
