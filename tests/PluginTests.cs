@@ -45,7 +45,8 @@ public class PluginTests : IDisposable
     /// <summary>A client whose server has introduced itself as uid 1.</summary>
     private void StartClient()
     {
-        StartZNet(false).RPC_PeerInfo(_znet.Connect(), 1);
+        ZNet client = StartZNet(false);
+        client.RPC_PeerInfo(client.Connect(), 1);
     }
 
     private static byte[] Rules(bool enabled, float pvp)
